@@ -21,18 +21,20 @@ namespace Pnputil
                 {
                     n++;
                 }
-                File.Copy(args[1], Path.Combine(store, "oem" + n + ".inf"));
-                Console.WriteLine("Driver package added successfully.\nPublished Name: oem{0}.inf", n);
+                string published = "oem" + n + ".inf";
+                File.Copy(args[1], Path.Combine(store, published));
+                Console.WriteLine("Driver package added successfully.\nPublished Name: {0}", published);
                 return 0;
             }
             if (args.Length == 3 && args[0] == "/delete-driver" && args[2] == "/uninstall")
             {
-                if (!File.Exists(Path.Combine(store, args[1])))
+                string published = Path.Combine(store, args[1]);
+                if (!File.Exists(published))
                 {
                     Console.Error.WriteLine("Failed to delete driver package: {0} is not in the driver store.", args[1]);
                     return 2;
                 }
-                File.Delete(Path.Combine(store, args[1]));
+                File.Delete(published);
                 Console.WriteLine("Driver package deleted successfully.");
                 return 0;
             }
