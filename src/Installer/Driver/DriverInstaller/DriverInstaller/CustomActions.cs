@@ -106,7 +106,7 @@ namespace DriverInstallation
             return ActionResult.Success;
         }
 
-        [ CustomAction]
+        [CustomAction]
         public static ActionResult UninstallDriver(Session session)
         {
             ActionResult result = ActionResult.Success;
@@ -153,7 +153,7 @@ namespace DriverInstallation
                         Regex fileContainsCatalog = new Regex("CatalogFile");
                         Regex fileContainsCatalogInfo = new Regex(@"CatalogFile.*=.*" + driverCatalogFile + @"\.cat");
 
-                        if (fileContainsCatalog.IsMatch(line) && fileContainsCatalogInfo.IsMatch(line) == true)
+                        if (fileContainsCatalog.IsMatch(line) && fileContainsCatalogInfo.IsMatch(line))
                         {
                             session.Log("Found matching file: {0}", new object[] { file.Name });
                             oemFileCollection.Add(file);
