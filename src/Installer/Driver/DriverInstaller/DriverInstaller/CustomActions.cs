@@ -79,8 +79,7 @@ namespace DriverInstallation
             try
             {
                 session.Log("Waiting for service stop.");
-                var processes = Process.GetProcesses();
-                foreach (Process process in processes)
+                foreach (Process process in Process.GetProcesses())
                 {
                     if (process.ProcessName.Equals("PerfTune"))
                     {
@@ -183,7 +182,7 @@ namespace DriverInstallation
             {
                 ProcessStartInfo info = new ProcessStartInfo
                 {
-                    FileName = string.Format("\"{0}\"", Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.Windows), "System32", "pnputil.exe")),
+                    FileName = string.Format("\"{0}\"", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "pnputil.exe")),
                     Arguments = string.Format("/delete-driver {0} /uninstall", matchedOemFile.Name),
                     CreateNoWindow = true,
                     UseShellExecute = false,
@@ -191,7 +190,7 @@ namespace DriverInstallation
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,
                 };
-                var proc = System.Diagnostics.Process.Start(info);
+                var proc = Process.Start(info);
 
                 proc.BeginOutputReadLine();
                 proc.BeginErrorReadLine();
@@ -224,7 +223,7 @@ namespace DriverInstallation
                 Process proc = new Process();
                 proc.StartInfo =  new ProcessStartInfo
                 {
-                    FileName = string.Format("\"{0}\"", Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.Windows), "System32", "pnputil.exe")),
+                    FileName = string.Format("\"{0}\"", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "pnputil.exe")),
                     Arguments = string.Format("/add-driver {0} /install", session.CustomActionData["DriverInfPath"]),
                     CreateNoWindow = true,
                     UseShellExecute = false,
