@@ -112,10 +112,10 @@ namespace DriverInstallation
 
             string driverCatalogFile = session.CustomActionData["DriverCat"];
 
-            session.Log("Begin searching for oem#.inf for {0}", new object[] { driverCatalogFile });
+            session.Log("Begin searching for oem#.inf for {0}", driverCatalogFile);
 
             string windows_path = Environment.GetEnvironmentVariable("windir");
-            session.Log("Windows Path: {0}", new object[] { windows_path });
+            session.Log("Windows Path: {0}", windows_path);
 
             string windows_inf_path = "";
             try
@@ -128,7 +128,7 @@ namespace DriverInstallation
                 return ActionResult.Failure;
             }
 
-            session.Log("Windows INF Path: {0}", new object[] { windows_inf_path });
+            session.Log("Windows INF Path: {0}", windows_inf_path);
 
             DirectoryInfo directory_info = null;
             try
@@ -154,14 +154,14 @@ namespace DriverInstallation
 
                         if (fileContainsCatalog.IsMatch(line) && fileContainsCatalogInfo.IsMatch(line))
                         {
-                            session.Log("Found matching file: {0}", new object[] { file.Name });
+                            session.Log("Found matching file: {0}", file.Name);
                             oemFileCollection.Add(file);
                         }
                     }
                 }
                 catch
                 {
-                    session.Log("Could not read {0}", new object[] { file.FullName });
+                    session.Log("Could not read {0}", file.FullName);
                 }
             }
 
@@ -237,7 +237,7 @@ namespace DriverInstallation
 
                 proc.WaitForExit();
 
-                session.Log("Finished pnputil with exit code {0}", new object[] { proc.ExitCode });
+                session.Log("Finished pnputil with exit code {0}", proc.ExitCode);
                 if (
                     proc.ExitCode != (int)PnputilReturnCode.Success &&
                     proc.ExitCode != (int)PnputilReturnCode.SuccessRebootRequired &&
