@@ -54,11 +54,11 @@ namespace DriverInstallation
                         }
                         if (isMatch)
                         {
-                            if(int.TryParse(sharedDlls.GetValue(valueName).ToString(), out int retVal))
+                            if(int.TryParse(sharedDlls.GetValue(valueName).ToString(), out int referenceCount))
                             {
-                                if(retVal > 1)
+                                if(referenceCount > 1)
                                 {
-                                    sharedDlls.SetValue(valueName, retVal - 1);
+                                    sharedDlls.SetValue(valueName, referenceCount - 1);
                                 }
                             }
                         }
